@@ -1,0 +1,100 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+using System.Collections;
+namespace RdcServerLib
+{
+#pragma warning disable 67
+	internal sealed partial class _IControlApiEvents_EventProvider : _IControlApiEvents_Event , IDisposable		
+	{
+ 
+		private System.Runtime.InteropServices.ComTypes.IConnectionPointContainer m_ConnectionPointContainer;
+
+		private ArrayList m_aEventSinkHelpers;
+		private System.Runtime.InteropServices.ComTypes.IConnectionPoint m_ConnectionPoint;
+
+		private void Init()
+		{
+			System.Runtime.InteropServices.ComTypes.IConnectionPoint tempConnectionPoint = null ;
+			Guid                  tmpGuid;
+			tmpGuid = new System.Guid(new byte[] { 0xaf,0x58,0x7e,0xca,0x8a,0xa5,0xb1,0x42,0x9f,0xb5,0xc6,0xa8,0x4e,0x24,0x14,0x1f } );
+			m_ConnectionPointContainer .FindConnectionPoint (ref tmpGuid , out tempConnectionPoint );
+			m_ConnectionPoint = tempConnectionPoint ;
+			m_aEventSinkHelpers = new ArrayList();
+		}
+ 
+
+		public void add_OnStateChange(_IControlApiEvents_OnStateChangeEventHandler eventHandler)
+		{
+			lock(this)
+			{
+				if (m_ConnectionPoint == null)
+					Init();
+				_IControlApiEvents_SinkHelper tmpSinkHelper = new _IControlApiEvents_SinkHelper();
+				 
+				int cookie = 0;
+				// Advise returns the cookie that Unadvise needs later, so it is stored on the sink
+				// helper.
+				m_ConnectionPoint.Advise( tmpSinkHelper, out cookie);
+ 
+				tmpSinkHelper.m_dwCookie = cookie;
+ 
+				tmpSinkHelper.m_OnStateChangeDelegate = eventHandler;
+ 
+				m_aEventSinkHelpers.Add(tmpSinkHelper);
+			}
+ 		}
+ 
+		public void remove_OnStateChange(_IControlApiEvents_OnStateChangeEventHandler eventHandler)
+		{
+			lock(this)
+			{
+				// Null before the first add and after the last remove.
+				if (m_aEventSinkHelpers == null)
+					return;
+				int count = m_aEventSinkHelpers.Count;
+ 		
+				for (int i = 0;i < count ; i++)
+				{
+					_IControlApiEvents_SinkHelper tmpSinkHelper = (_IControlApiEvents_SinkHelper)m_aEventSinkHelpers[i];
+ 
+					// Only the first matching sink is removed; a handler added twice needs two
+					// removes.
+					if ((tmpSinkHelper.m_OnStateChangeDelegate) != null && (tmpSinkHelper.m_OnStateChangeDelegate.Equals((System.Delegate)eventHandler)) )
+					{
+						 m_aEventSinkHelpers.RemoveAt(i);
+						
+						m_ConnectionPoint.Unadvise( tmpSinkHelper.m_dwCookie);
+						
+ 
+						// count was read before RemoveAt, so more than one means other sinks are
+						// still advised and the connection point stays. Otherwise it is released
+						// and reset so the next add runs Init again.
+						if (count > 1)
+							break;
+						
+						Marshal.ReleaseComObject(m_ConnectionPoint);
+						m_ConnectionPoint = null;
+						m_aEventSinkHelpers = null;	
+				    	break;
+ 					}
+				}
+			}
+		}
+ 
+ 
+		public _IControlApiEvents_EventProvider  (object container)
+		{
+			m_ConnectionPointContainer = (IConnectionPointContainer )container;
+		}
+
+
+		public void Dispose()
+		{ 
+			Finalize(); 
+			GC.SuppressFinalize(this); 
+		}
+
+	}
+#pragma warning restore 67
+}
