@@ -64,6 +64,18 @@ namespace RdcServerLib
         [return: MarshalAs(UnmanagedType.BStr)]
         [DispId(7), MethodImpl(MethodImplOptions.InternalCall)]
         public virtual extern string GetXmppServerHostname();
+        public virtual extern event _IControlApiEvents_OnStateChangeEventHandler OnStateChange;
+    }
+
+    [ComImport, Guid("25255BF7-2721-4CDE-9268-74D2055B2259"), CoClass(typeof(ControlApiClass))]
+    public interface ControlApi : IControlApi, _IControlApiEvents_Event
+    {
+    }
+
+    [ComEventInterface(typeof(_IControlApiEvents), typeof(_IControlApiEvents_EventProvider)), TypeLibType(TypeLibTypeFlags.FHidden), ComVisible(false)]
+    public interface _IControlApiEvents_Event
+    {
+        event _IControlApiEvents_OnStateChangeEventHandler OnStateChange;
     }
 
     [ComImport, TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDispatchable), Guid("25255BF7-2721-4CDE-9268-74D2055B2259")]

@@ -96,5 +96,31 @@ namespace RdcServerLib
 		}
 
 	}
+
+	internal sealed partial class _IControlApiEvents_EventProvider
+	{
+		event _IControlApiEvents_OnStateChangeEventHandler _IControlApiEvents_Event.OnStateChange
+		{
+			add { add_OnStateChange(value); }
+			remove { remove_OnStateChange(value); }
+		}
+
+		// Unadvises every sink still advised and releases the connection point, as
+		// remove_OnStateChange does for the last one.
+		public void Finalize()
+		{
+			lock(this)
+			{
+				if (m_ConnectionPoint == null)
+					return;
+				foreach (_IControlApiEvents_SinkHelper tmpSinkHelper in m_aEventSinkHelpers)
+					m_ConnectionPoint.Unadvise( tmpSinkHelper.m_dwCookie);
+				m_aEventSinkHelpers.Clear();
+				Marshal.ReleaseComObject(m_ConnectionPoint);
+				m_ConnectionPoint = null;
+				m_aEventSinkHelpers = null;
+			}
+		}
+	}
 #pragma warning restore 67
 }
