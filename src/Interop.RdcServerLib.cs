@@ -20,14 +20,13 @@ namespace RdcServerLib
             this.m_OnStateChangeDelegate = null;
         }
 
-        public void OnStateChange(ServerState a, string b)
+        public void OnStateChange(ServerState newState, string stateInfo)
         {
             // With no handler attached the event is dropped, so a notification arriving before or
             // after subscription never throws into native code.
             if (this.m_OnStateChangeDelegate != null)
             {
-                this.m_OnStateChangeDelegate(a, b);
-                return;
+                this.m_OnStateChangeDelegate(newState, stateInfo);
             }
         }
     }
