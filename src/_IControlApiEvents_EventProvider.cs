@@ -15,11 +15,8 @@ namespace RdcServerLib
 
 		private void Init()
 		{
-			System.Runtime.InteropServices.ComTypes.IConnectionPoint tempConnectionPoint = null ;
-			Guid                  tmpGuid;
-			tmpGuid = new System.Guid(new byte[] { 0xaf,0x58,0x7e,0xca,0x8a,0xa5,0xb1,0x42,0x9f,0xb5,0xc6,0xa8,0x4e,0x24,0x14,0x1f } );
-			m_ConnectionPointContainer .FindConnectionPoint (ref tmpGuid , out tempConnectionPoint );
-			m_ConnectionPoint = tempConnectionPoint ;
+			Guid                  tmpGuid = typeof(_IControlApiEvents).GUID;
+			m_ConnectionPointContainer .FindConnectionPoint (ref tmpGuid , out m_ConnectionPoint );
 			m_aEventSinkHelpers = new ArrayList();
 		}
  
@@ -32,10 +29,9 @@ namespace RdcServerLib
 					Init();
 				_IControlApiEvents_SinkHelper tmpSinkHelper = new _IControlApiEvents_SinkHelper();
 				 
-				int cookie = 0;
 				// Advise returns the cookie that Unadvise needs later, so it is stored on the sink
 				// helper.
-				m_ConnectionPoint.Advise( tmpSinkHelper, out cookie);
+				m_ConnectionPoint.Advise( tmpSinkHelper, out int cookie);
  
 				tmpSinkHelper.m_dwCookie = cookie;
  
@@ -60,7 +56,7 @@ namespace RdcServerLib
  
 					// Only the first matching sink is removed; a handler added twice needs two
 					// removes.
-					if ((tmpSinkHelper.m_OnStateChangeDelegate) != null && (tmpSinkHelper.m_OnStateChangeDelegate.Equals((System.Delegate)eventHandler)) )
+					if ((tmpSinkHelper.m_OnStateChangeDelegate) != null && (tmpSinkHelper.m_OnStateChangeDelegate.Equals(eventHandler)) )
 					{
 						 m_aEventSinkHelpers.RemoveAt(i);
 						
